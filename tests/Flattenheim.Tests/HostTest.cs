@@ -1,0 +1,67 @@
+// Drives the plug-in through the example's world and frame loop, reading what it prints.
+using System;
+using System.IO;
+using Flattenheim.Example;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Flattenheim.Tests
+{
+    public abstract class HostTest : IDisposable
+    {
+        private const string ConfigPath = "BepInEx/config/Flattenheim.Valheim.cfg";
+        private readonly TextWriter m_console = Console.Out;
+        private readonly StringWriter m_output = new StringWriter();
+
+        // Starts the world and the plug-in, with this cfg file text, or none.
+        protected string Start(string config = null)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(ConfigPath));
+            File.Delete(ConfigPath);
+            if (config != null)
+            {
+                File.WriteAllText(ConfigPath, config);
+            }
+            Console.SetOut(m_output);
+            Host.Start();
+            return Output();
+        }
+
+        protected string Run(params string[] lines)
+        {
+            foreach (string line in lines)
+            {
+                Host.Run(line);
+            }
+            return Output();
+        }
+
+        protected static float Height(float x, float z)
+        {
+            return ZoneSystem.instance.GetGroundHeight(new Vector3(x, 0f, z));
+        }
+
+        protected static Color Paint(float x, float z)
+        {
+            Heightmap heightmap = Heightmap.FindHeightmap(new Vector3(x, 0f, z));
+            Vector3 local = new Vector3(x, 0f, z) - heightmap.transform.position;
+            return heightmap.GetPaintMask((int)local.x + heightmap.m_width / 2, (int)local.z + heightmap.m_width / 2);
+        }
+
+        public void Dispose()
+        {
+            Host.Quit();
+            Console.SetOut(m_console);
+            File.Delete(ConfigPath);
+        }
+
+        private string Output()
+        {
+            string text = m_output.ToString();
+            m_output.GetStringBuilder().Clear();
+            return text;
+        }
+    }
+}
