@@ -80,13 +80,10 @@ namespace UnityEngine
         public Texture2D(int width, int height, TextureFormat format, bool mipChain)
         {
             this.width = width;
-            this.height = height;
             m_pixels = new Color[width * height];
         }
 
         public int width { get; }
-
-        public int height { get; }
 
         public FilterMode filterMode { get; set; }
 
