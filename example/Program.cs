@@ -133,7 +133,7 @@ namespace Flattenheim.Example
                     Vector3 point = new Vector3(Number(words[1]), 0f, Number(words[2]));
                     Heightmap heightmap = Heightmap.FindHeightmap(point);
                     Console.WriteLine(heightmap == null ? "height: off the world" : string.Format(CultureInfo.InvariantCulture,
-                        "height {0} {1}: {2:F2} paint {3}", words[1], words[2], ZoneSystem.instance.GetGroundHeight(point), Paint(heightmap, point)));
+                        "height {0} {1}: {2:F2} paint {3}", words[1], words[2], ZoneSystem.instance.GetGroundHeight(point), PaintAt(heightmap, point)));
                     break;
                 case "lines":
                     foreach (LineRenderer renderer in Object.FindObjectsOfType<LineRenderer>())
@@ -180,12 +180,13 @@ namespace Flattenheim.Example
             }
         }
 
-        private static string Paint(Heightmap heightmap, Vector3 point)
+        // The paint of the vertex nearest a point.
+        public static Color PaintAt(Heightmap heightmap, Vector3 point)
         {
             Vector3 corner = heightmap.transform.position - new Vector3(heightmap.m_width / 2, 0f, heightmap.m_width / 2) * heightmap.m_scale;
             int x = Math.Min(Mathf.RoundToInt((point.x - corner.x) / heightmap.m_scale), heightmap.m_width - 1);
             int z = Math.Min(Mathf.RoundToInt((point.z - corner.z) / heightmap.m_scale), heightmap.m_width - 1);
-            return heightmap.GetPaintMask(x, z).ToString();
+            return heightmap.GetPaintMask(x, z);
         }
 
         private static string Names(PieceTable table)

@@ -45,9 +45,8 @@ namespace Flattenheim.Tests
 
         protected static Color Paint(float x, float z)
         {
-            Heightmap heightmap = Heightmap.FindHeightmap(new Vector3(x, 0f, z));
-            Vector3 local = new Vector3(x, 0f, z) - heightmap.transform.position;
-            return heightmap.GetPaintMask((int)local.x + heightmap.m_width / 2, (int)local.z + heightmap.m_width / 2);
+            Vector3 point = new Vector3(x, 0f, z);
+            return Host.PaintAt(Heightmap.FindHeightmap(point), point);
         }
 
         public void Dispose()
