@@ -23,12 +23,20 @@ namespace Flattenheim.Tests
             Assert.Equal(2f, own.m_paintRadius);
         }
 
+        [Theory]
+        [InlineData("2", "PageDown", "[Center] Hoe Radius: 2 m")]
+        [InlineData("20", "PageUp", "[Center] Hoe Radius: 20 m")]
+        public void RadiusStaysWithinTwoToTwentyMetres(string radius, string key, string message)
+        {
+            Start("[Hoe & Cultivator Radius]\nHoe Radius (m) = " + radius);
+            Assert.Contains(message, Run("equip Hoe", "select Level ground", "press " + key));
+        }
+
         [Fact]
-        public void RadiusStopsAtTwoMetresAndEachToolKeepsItsOwn()
+        public void EachToolKeepsItsOwnRadius()
         {
             Start();
-            Assert.Contains("[Center] Hoe Radius: 2 m", Run("equip Hoe", "select Level ground", "press PageDown"));
-            Run("press PageUp", "press PageUp");
+            Run("equip Hoe", "select Level ground", "press PageUp", "press PageUp");
 
             Assert.Contains("[Center] Cultivator Radius: 3 m", Run("equip Cultivator", "select Cultivate", "press PageUp"));
         }
