@@ -6,8 +6,6 @@ namespace Flattenheim.Tests
 {
     public sealed class FlattenTests : HostTest
     {
-        private static readonly string[] FlattenAtFive = { "equip PickaxeAntler", "walk 1 0 20", "hold Mouse1", "frames 3", "release Mouse1" };
-
         [Fact]
         public void FlattensTheSquareUnderThePlayerToItsGroundHeight()
         {

@@ -12,6 +12,8 @@ namespace Flattenheim.Tests
     public abstract class HostTest : IDisposable
     {
         private const string ConfigPath = "BepInEx/config/Flattenheim.Valheim.cfg";
+        // With the pickaxe, walks 5 m east onto the slope and flattens there.
+        protected static readonly string[] FlattenAtFive = { "equip PickaxeAntler", "walk 1 0 20", "hold Mouse1", "frames 3", "release Mouse1" };
         private readonly TextWriter m_console = Console.Out;
         private readonly StringWriter m_output = new StringWriter();
 

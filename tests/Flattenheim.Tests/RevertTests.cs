@@ -10,7 +10,8 @@ namespace Flattenheim.Tests
         public void RevertRestoresHeightAndPaintInsideItsCircleOnly()
         {
             Start();
-            Run("equip PickaxeAntler", "walk 1 0 20", "hold Mouse1", "frames 3", "release Mouse1", "walk -1 0 20");
+            Run(FlattenAtFive);
+            Run("walk -1 0 20");
             float editedOutside = Height(1f, -4f);
             Assert.Contains("Flattenheim_Revert_Preview: 65 points (10.00,", Run("equip Hoe", "select Revert Original Terrain", "aim 5 0", "lines"));
 
