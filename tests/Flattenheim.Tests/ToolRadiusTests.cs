@@ -41,6 +41,17 @@ namespace Flattenheim.Tests
             Assert.Contains("[Center] Cultivator Radius: 3 m", Run("equip Cultivator", "select Cultivate", "press PageUp"));
         }
 
+        [Fact]
+        public void RadiusIsSavedForTheNextStart()
+        {
+            Start();
+            Run("equip Hoe", "select Level ground", "press PageUp", "press PageUp");
+            Host.Quit();
+            Host.Start();
+
+            Assert.Contains("[Center] Hoe Radius: 5 m", Run("equip Hoe", "select Level ground", "press PageUp"));
+        }
+
         [Theory]
         [InlineData("equip PickaxeAntler")]
         [InlineData("select Ramp")]
