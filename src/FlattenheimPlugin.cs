@@ -399,7 +399,7 @@ namespace Flattenheim
                 float halfSize = Mathf.Clamp(size * 0.5f, 0.5f, 10f);
                 float hardness = Mathf.Clamp01(smoothnessPercent / 100f);
                 float edgeBlendRadius = halfSize * 0.5f * hardness;
-                HashSet<TerrainComp> compilers = CollectTerrainCompilers(center, halfSize);
+                HashSet<TerrainComp> compilers = CollectTerrainCompilers(center, halfSize + 4f);
                 if (compilers.Count == 0)
                 {
                     LogBackendError("No TerrainComp could be found or created for the selected area.");

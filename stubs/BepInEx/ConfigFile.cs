@@ -47,7 +47,18 @@ namespace BepInEx.Configuration
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription)
         {
             string text;
-            T value = m_values.TryGetValue(section + "\n" + key, out text) ? (T)Convert(text, typeof(T)) : defaultValue;
+            T value = defaultValue;
+            try
+            {
+                if (m_values.TryGetValue(section + "\n" + key, out text))
+                {
+                    value = (T)Convert(text, typeof(T));
+                }
+            }
+            catch (Exception e) when (e is FormatException || e is ArgumentException)
+            {
+                // As BepInEx does, a value that can't be read is ignored and the default kept.
+            }
             ConfigEntry<T> entry = new ConfigEntry<T>(this, section, key, configDescription.Description, value);
             m_entries.Add(entry);
             Save();

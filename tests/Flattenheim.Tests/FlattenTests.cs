@@ -27,6 +27,7 @@ namespace Flattenheim.Tests
         [Theory]
         [InlineData("Square", "FlattenheimPreview: 5 points", true)]
         [InlineData("Circle", "FlattenheimPreview: 49 points", false)]
+        [InlineData("Round", "FlattenheimPreview: 5 points", true)]
         public void ShapeDecidesOutlineAndCorners(string shape, string outline, bool cornerFlattened)
         {
             Start("[Flattening]\nShape = " + shape);
@@ -73,14 +74,16 @@ namespace Flattenheim.Tests
             Assert.NotEqual(blended, Height(9f, 0f), 3);
         }
 
-        [Fact]
-        public void FlattensAcrossTheBorderOfTwoHeightmaps()
+        [Theory]
+        [InlineData("", 128, 35f)]
+        [InlineData("Size (m) = 6\nHardness / Smoothness = 0", 120, 33f)]
+        public void FlattensAcrossTheBorderOfTwoHeightmaps(string flattening, int walkFrames, float pastTheBorder)
         {
-            Start();
-            Run("equip PickaxeAntler", "walk 1 0 128", "hold Mouse1", "frames 2");
+            Start("[Flattening]\n" + flattening);
+            Run("equip PickaxeAntler", "walk 1 0 " + walkFrames, "hold Mouse1", "frames 2");
 
             Assert.Equal(Height(32f, 0f), Height(29f, 0f), 3);
-            Assert.Equal(Height(32f, 0f), Height(35f, 0f), 3);
+            Assert.Equal(Height(32f, 0f), Height(pastTheBorder, 0f), 3);
         }
     }
 }
