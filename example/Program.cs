@@ -22,8 +22,20 @@ namespace Flattenheim.Example
         {
             Start();
             string line;
-            while ((line = Console.ReadLine()) != null && Run(line))
+            while ((line = Console.ReadLine()) != null)
             {
+                try
+                {
+                    if (!Run(line))
+                    {
+                        break;
+                    }
+                }
+                catch (Exception e) when (e is FormatException || e is ArgumentException || e is IndexOutOfRangeException)
+                {
+                    // A mistyped action (a wrong key name, a missing or unreadable number) is skipped; the session goes on.
+                    Console.WriteLine("can't read: " + line.Trim());
+                }
             }
             Quit();
             return 0;

@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using System.Reflection;
 using Flattenheim.Example;
 using HarmonyLib;
@@ -24,6 +26,19 @@ namespace Flattenheim.Tests
             Assert.Contains("Hoe table: Level ground, Raise ground", Run());
             Assert.Empty(Harmony.GetPatchInfo(tryPlacePiece).Owners);
             Assert.Empty(Harmony.GetPatchInfo(AccessTools.Method(typeof(Player), "SetControls")).Owners);
+        }
+
+        [Fact]
+        public void ExampleSkipsAMistypedActionAndGoesOn()
+        {
+            Start();
+            Console.SetIn(new StringReader("hold RightMouse\nwalk 1 0\nequip Hoe\npieces\nquit\n"));
+            Host.Main();
+
+            string shown = Run();
+            Assert.Contains("can't read: hold RightMouse", shown);
+            Assert.Contains("can't read: walk 1 0", shown);
+            Assert.Contains("pieces: Level ground, Ramp, Revert Original Terrain, Raise ground", shown);
         }
 
         [Theory]
