@@ -80,7 +80,7 @@ namespace Flattenheim
 
             internal void Restore()
             {
-                if ((UnityEngine.Object)_terrainOp == (UnityEngine.Object)null || _terrainOp.m_settings == null)
+                if (_terrainOp == null || _terrainOp.m_settings == null)
                 {
                     return;
                 }
@@ -106,7 +106,7 @@ namespace Flattenheim
 
             internal void Restore()
             {
-                if ((UnityEngine.Object)_modifier == (UnityEngine.Object)null)
+                if (_modifier == null)
                 {
                     return;
                 }
@@ -1957,7 +1957,7 @@ namespace Flattenheim
 
         private void HandleTerrainToolRadius(Player player)
         {
-            if (_toolRadiusEnabled == null || !_toolRadiusEnabled.Value || player == null || !(player as Humanoid).InPlaceMode())
+            if (_toolRadiusEnabled == null || !_toolRadiusEnabled.Value || player == null || !player.InPlaceMode())
             {
                 ResetRadiusToolState(player);
                 return;
