@@ -397,8 +397,8 @@ namespace Flattenheim
                 CacheTerrainMembers();
 
                 float halfSize = Mathf.Clamp(size * 0.5f, 0.5f, 10f);
-                float hardness = Mathf.Clamp01(smoothnessPercent / 100f);
-                float edgeBlendRadius = halfSize * 0.5f * hardness;
+                float smoothness = Mathf.Clamp01(smoothnessPercent / 100f);
+                float edgeBlendRadius = halfSize * 0.5f * smoothness;
                 HashSet<TerrainComp> compilers = CollectTerrainCompilers(center, halfSize + 4f);
                 if (compilers.Count == 0)
                 {
@@ -1601,9 +1601,9 @@ namespace Flattenheim
             }
             float thickness = Mathf.Clamp(_rampThickness != null ? _rampThickness.Value : 4f, 1f, 20f);
             float halfWidth = thickness * 0.5f;
-            float hardness = Mathf.Clamp(_hardnessSmoothness != null ? _hardnessSmoothness.Value : 35f, 0f, 100f);
+            float smoothness = Mathf.Clamp(_hardnessSmoothness != null ? _hardnessSmoothness.Value : 35f, 0f, 100f);
             GroundTextureMode texture = _groundTexture != null ? _groundTexture.Value : GroundTextureMode.Dirt;
-            bool changed = ApplyRampTerrain(start, end, halfWidth, hardness, texture);
+            bool changed = ApplyRampTerrain(start, end, halfWidth, smoothness, texture);
             if (changed)
             {
                 player.Message(MessageHud.MessageType.Center, "Ramp: " + length.ToString("0.0") + " m | rise " + (end.y - start.y).ToString("+0.0;-0.0;0.0") + " m");
@@ -1629,8 +1629,8 @@ namespace Flattenheim
             {
                 return false;
             }
-            float hardness = Mathf.Clamp01(smoothnessPercent / 100f);
-            float edgeBlendRadius = halfWidth * 0.5f * hardness;
+            float smoothness = Mathf.Clamp01(smoothnessPercent / 100f);
+            float edgeBlendRadius = halfWidth * 0.5f * smoothness;
             bool changedAny = false;
             foreach (TerrainComp compiler in compilers)
             {
