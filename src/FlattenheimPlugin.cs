@@ -975,7 +975,7 @@ namespace Flattenheim
             Color[] pixels = new Color[64 * 64];
             Color clear = new Color(0f, 0f, 0f, 0f);
             Color wood = new Color(0.44f, 0.28f, 0.13f, 1f);
-            Color green = new Color(0.88f, 0.88f, 0.62f, 1f);
+            Color arrow = new Color(0.88f, 0.88f, 0.62f, 1f);
             for (int i = 0; i < pixels.Length; i++)
             {
                 pixels[i] = clear;
@@ -989,14 +989,14 @@ namespace Flattenheim
                     float dy = y - 32f;
                     float distance = Mathf.Sqrt(dx * dx + dy * dy);
                     if (distance <= 22f) pixels[y * 64 + x] = wood;
-                    if (distance >= 16f && distance <= 20f && x <= 48 && y >= 18) pixels[y * 64 + x] = green;
+                    if (distance >= 16f && distance <= 20f && x <= 48 && y >= 18) pixels[y * 64 + x] = arrow;
                 }
             }
             for (int y = 17; y <= 35; y++)
             {
                 for (int x = 7; x <= 26; x++)
                 {
-                    if (x - 7 + Mathf.Abs(y - 26) <= 18) pixels[y * 64 + x] = green;
+                    if (x - 7 + Mathf.Abs(y - 26) <= 18) pixels[y * 64 + x] = arrow;
                 }
             }
 
@@ -1541,16 +1541,16 @@ namespace Flattenheim
             {
                 pixels[i] = clear;
             }
-            for (int y = 7; y <= 56; y++)
+            for (int x = 7; x <= 56; x++)
             {
-                float progress = (y - 7f) / 49f;
-                int width = Mathf.RoundToInt(Mathf.Lerp(8f, 52f, progress));
-                for (int x = 8; x <= width; x++)
+                float progress = (x - 7f) / 49f;
+                int height = Mathf.RoundToInt(Mathf.Lerp(8f, 52f, progress));
+                for (int y = 8; y <= height; y++)
                 {
-                    bool edge = x == 8 || x >= width - 1 || y == 7 || y == 56;
+                    bool edge = y == 8 || y >= height - 1 || x == 7 || x == 56;
                     Color c = edge ? outline : wood;
-                    if (!edge && ((y * 17 + x * 31) % 23) < 3) c = woodHighlight;
-                    pixels[x * 64 + y] = c;
+                    if (!edge && ((x * 17 + y * 31) % 23) < 3) c = woodHighlight;
+                    pixels[y * 64 + x] = c;
                 }
             }
             _rampIconTexture.SetPixels(pixels);
