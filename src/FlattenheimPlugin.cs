@@ -676,11 +676,11 @@ namespace Flattenheim
 
             float dirX = dx / length;
             float dirZ = dz / length;
-            Vector3 right = new Vector3(-dirZ, 0f, dirX);
-            Vector3 leftStart = start + right * halfWidth;
-            Vector3 leftEnd = end + right * halfWidth;
-            Vector3 rightStart = start - right * halfWidth;
-            Vector3 rightEnd = end - right * halfWidth;
+            Vector3 left = new Vector3(-dirZ, 0f, dirX);
+            Vector3 leftStart = start + left * halfWidth;
+            Vector3 leftEnd = end + left * halfWidth;
+            Vector3 rightStart = start - left * halfWidth;
+            Vector3 rightEnd = end - left * halfWidth;
             leftStart.y = start.y + 0.10f;
             rightStart.y = start.y + 0.10f;
             leftEnd.y = end.y + 0.10f;
