@@ -276,7 +276,7 @@ namespace Flattenheim
             PatchMovementControls();
             PatchTerrainToolRadius();
             PatchRampPlacement();
-            Logger.LogInfo("Flattenheim 1.0.0 loaded.");
+            Logger.LogInfo(PluginName + " " + PluginVersion + " loaded.");
         }
 
         private void OnDestroy()
@@ -1403,8 +1403,7 @@ namespace Flattenheim
                 }
             }
             _rampHoeTable = table;
-            bool changedRevert = EnsureRevertPieceInTable(table);
-            if (changedRevert)
+            if (EnsureRevertPieceInTable(table))
             {
                 try
                 {
